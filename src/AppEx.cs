@@ -122,4 +122,42 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// </summary>
         Push = 2,
     }
+
+    public interface IEmailCaptureConfig
+    {
+        string MailFolder { get; }
+        string TempFolder { get; }
+        int MaxInboxWorker { get; }
+        int MaxOtherWorker { get; }
+    }
+
+    public interface IEmailCaptureService
+    {
+        IList<EmailCapture> LoadAll(Guid emailCaptureFolderId, DateTime timestamp);
+        IDictionary<string, EmailCapture> LoadAll(Guid emailCaptureFolderId, bool refreshCache = false);
+        void ClearCache(Guid emailCaptureFolderId);
+        void Sync(EmailCapture emailCapture);
+    }
+
+    public interface IEmailCaptureDao
+    {
+        System.Linq.IQueryable<EmailCapture> GetQuery();
+        EmailCapture Save(EmailCapture emailCapture);
+        void Update(EmailCapture emailCapture);
+    }
+
+    public interface IEmailCaptureFolderDao
+    {
+        System.Linq.IQueryable<EmailCaptureFolder> GetQuery();
+        EmailCaptureFolder Save(EmailCaptureFolder emailCaptureFolder);
+        void Update(EmailCaptureFolder emailCaptureFolder);
+    }
+}
+
+namespace PELDEBEX.ServerCluster.Email.Capture.Interface
+{
+    public interface IEmailCaptureFolderService
+    {
+        EmailCaptureFolder Get(string emailAddress, string folder);
+    }
 }

@@ -123,11 +123,11 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             if (existedCaptures.Count == 0)
             {
                 // if current email have been removed (edited, deleted or moved...)
-                if (emailCapture.Status == DownloadStatus.REMOVED)
+                if (emailCapture.Status == DownloadStatus.Deleted)
                 {
                     emailCapture.Timestamp = timestampUtcNow;
                     IDictionary<string, EmailCapture> cache;
-                    // A REMOVED status with no stored record writes nothing and only drops the
+                    // A Deleted status with no stored record writes nothing and only drops the
                     // UIDL from the cached dictionary.
                     if (m_cacheState.TryGetValue(emailCapture.EmailCaptureFolderId, out cache))
                     {
@@ -144,7 +144,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             else
             {
                 // if current email have been removed (edited, deleted or moved...)
-                if (emailCapture.Status == DownloadStatus.REMOVED)
+                if (emailCapture.Status == DownloadStatus.Deleted)
                 {
                     // Every live duplicate is marked removed instead of deleted, so it drops out
                     // of later queries.

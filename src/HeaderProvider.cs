@@ -10,13 +10,13 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         #region Public Methods
 
         /// <summary>
-        /// A null folder is treated as Inbound. The user-id header is added only when config.UserId
+        /// A null folder is treated as Incoming. The user-id header is added only when config.UserId
         /// is not Guid.Empty.
         /// </summary>
         public IDictionary<string, string> AddHeaders(MailWorkerConfig config, IMailFolder folder)
         {
             var downloadFromEmailAccount = config.EmailAddress;
-            var emailDir = folder?.Direction ?? EmailDirection.Inbound;
+            var emailDir = folder?.Direction ?? EmailDirection.Incoming;
             return AddHeaders(downloadFromEmailAccount, emailDir, config.UserId);
         }
 

@@ -74,7 +74,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 }
 
                 return Protocol == MailProtocol.IMAP && Folders != null
-                    && Folders.Count == 1 && Folders[0].Direction == EmailDirection.In && StringUtils.EqualsInvariant(Folders[0].Path, "inbox");
+                    && Folders.Count == 1 && Folders[0].Direction == EmailDirection.Incoming && StringUtils.EqualsInvariant(Folders[0].Path, "inbox");
             }
         }
 

@@ -28,7 +28,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             IMailWorker worker = null;
 
             HeaderProvider headerProvider = new HeaderProvider();
-            ISaveProvider saveProvider = new BaseSaveProvider();
+            ISaveProvider saveProvider = new BaseSaveProvider(new PELDEBEX.Utils.Common.GuidProvider());
 
             if (protocol == MailProtocol.IMAP)
             {

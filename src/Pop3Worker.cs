@@ -451,7 +451,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                             }
                         }
 
-                        uidProvider.UpdateUids(config.EmailAddress, inbox.Path, savedHeaders, DownloadStatus.EntireMessageDownloaded);
+                        uidProvider.UpdateUids(config.EmailAddress, inbox.Path, savedHeaders, DownloadStatus.Downloaded);
                     }
                 }
 

@@ -1,0 +1,11 @@
+namespace PELDEBEX.ServerCluster.Email.Capture
+{
+    public interface IScheduler
+    {
+        void Start();
+        void Stop();
+        void Pause();
+        void Resume();
+        void Run();
+    }
+}

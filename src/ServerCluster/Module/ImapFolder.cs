@@ -1,0 +1,7 @@
+namespace PELDEBEX.ServerCluster.Module
+{
+    public class ImapFolder
+    {
+        public string Path { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace PELDEBEX.ServerCluster.Module
+{
+    public enum MailProtocol
+    {
+        IMAP,
+        POP3,
+    }
+}

@@ -1,0 +1,9 @@
+namespace PELDEBEX.ServerCluster.Server.Config
+{
+    public interface ILocalAppSettingsDao
+    {
+        int MaxInboxEmailCaptureWorker { get; }
+        int MaxOtherEmailCaptureWorker { get; }
+        bool DownloadEmailFromServer { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace PELDEBEX.Utils.Common
+{
+    public interface IDateTime
+    {
+        DateTime UtcNow { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace PELDEBEX.Utils.Common
+{
+    public interface IGuid
+    {
+        Guid NewGuid();
+    }
+}
