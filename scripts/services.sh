@@ -41,6 +41,7 @@ disable_plaintext_auth = no
 auth_mechanisms = plain login
 default_login_user = dovenull
 default_internal_user = dovecot
+first_valid_uid = 1
 mail_location = maildir:/var/lib/emailcapture/mail/%u
 passdb {
   driver = passwd-file
@@ -70,7 +71,9 @@ service pop3-login {
   }
 }
 CONF
-if ! (exec 3<>/dev/tcp/127.0.0.1/10143) 2>/dev/null; then
+if (exec 3<>/dev/tcp/127.0.0.1/10143) 2>/dev/null; then
+    doveadm -c /etc/emailcapture/dovecot.conf reload
+else
     dovecot -c /etc/emailcapture/dovecot.conf
     for _ in $(seq 50); do
         (exec 3<>/dev/tcp/127.0.0.1/10143) 2>/dev/null && break

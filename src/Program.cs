@@ -51,10 +51,17 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         {
             Database.Configure(connectionString);
             var localAppSettingsDao = new LocalAppSettingsDao(settings);
-            var uidProvider = new UidProvider(new EmailCaptureFolderService(new EmailCaptureFolderDao()),
-                new EmailCaptureService(new EmailCaptureDao()), new DateTimeProvider());
-            return new Scheduler(new MailWorkerFactory(uidProvider), new EmailCaptureConfig(localAppSettingsDao),
+            return new Scheduler(new MailWorkerFactory(CreateUidProvider()), new EmailCaptureConfig(localAppSettingsDao),
                 new AccountService(), localAppSettingsDao, new IdGenerator());
+        }
+
+        /// <summary>
+        /// The capture state store that every worker shares.
+        /// </summary>
+        internal static UidProvider CreateUidProvider()
+        {
+            return new UidProvider(new EmailCaptureFolderService(new EmailCaptureFolderDao()),
+                new EmailCaptureService(new EmailCaptureDao()), new DateTimeProvider());
         }
     }
 }
