@@ -27,7 +27,8 @@ for database in emailcapture emailcapture_test; do
 done
 
 # Dovecot: IMAP on 127.0.0.1:10143 and POP3 on 127.0.0.1:10110, plain text, two mail users
-# (capture1 and capture2, password "secret") whose mail lies under /var/lib/emailcapture/mail.
+# (capture1 and capture2, password "secret") with INBOX and Sent, whose mail lies under
+# /var/lib/emailcapture/mail.
 mkdir -p /etc/emailcapture /var/lib/emailcapture/mail
 chown dovecot:dovecot /var/lib/emailcapture/mail
 printf 'capture1:{PLAIN}secret\ncapture2:{PLAIN}secret\n' > /etc/emailcapture/dovecot-users
@@ -50,6 +51,13 @@ passdb {
 userdb {
   driver = static
   args = uid=dovecot gid=dovecot home=/var/lib/emailcapture/mail/%u
+}
+namespace inbox {
+  inbox = yes
+  mailbox Sent {
+    auto = create
+    special_use = \Sent
+  }
 }
 protocol imap {
   mail_max_userip_connections = 100
