@@ -160,7 +160,7 @@ namespace PELDEBEX.Utils.Mail
                     m_isIdle = false;
                 }
             }, state, TaskCreationOptions.LongRunning);
-            idle.ContinueWith(task => callback?.Invoke(task));
+            idle.ContinueWith(task => callback?.Invoke(task), TaskContinuationOptions.LongRunning);
             return idle;
         }
 
