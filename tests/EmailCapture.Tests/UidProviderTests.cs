@@ -39,7 +39,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
             var now = DateTime.UtcNow;
             Record(DownloadStatus.Downloaded, new MailHeader("1", now, 10) { EmailFiles = new List<string> { "/mail/1.eml" } });
             Record(DownloadStatus.NotDownloaded, new MailHeader("2", now, 20));
-            Assert.Empty(m_provider.GetDownloadHeaders(m_address, Folder, Start, new List<MailHeader> { new MailHeader("3", Start.AddDays(-1), 30) }));
+            Assert.Empty(m_provider.GetDownloadHeaders(m_address, Folder, Start, new List<MailHeader> { new MailHeader("3", DateTime.MinValue, 30) }));
 
             var uids = m_provider.GetDownloadUids(m_address, Folder, Start, new List<string> { "1", "2", "3", "4" }, out var headers);
 
@@ -48,7 +48,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
             Assert.Equal(new[] { "/mail/1.eml" }, TestEnvironment.Captures(m_address).Single(c => c.UIDL == "1").EmailFiles);
             var stored = TestEnvironment.Captures(m_address).Single(c => c.UIDL == "3");
             Assert.Equal(DownloadStatus.NotDownloaded, stored.Status);
-            Assert.Equal(Start.AddDays(-1), stored.ReceivedDate);
+            Assert.Equal(DateTime.MinValue, stored.ReceivedDate);
 
             // Recorded after the cache was filled: found by the cache's update from the database.
             Record(DownloadStatus.Downloaded, new MailHeader("4", now, 40));

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
@@ -78,31 +77,6 @@ namespace PELDEBEX.ServerCluster.Object
             {
                 return node.Value is IQueryable query && query.Provider == m_provider ? m_root : node;
             }
-        }
-    }
-
-    internal sealed class SessionQuery<T> : IOrderedQueryable<T>
-    {
-        private readonly SessionQueryProvider m_provider;
-
-        public SessionQuery(SessionQueryProvider provider, Expression expression)
-        {
-            m_provider = provider;
-            Expression = expression ?? Expression.Constant(this);
-        }
-
-        public Expression Expression { get; }
-        public Type ElementType => typeof(T);
-        public IQueryProvider Provider => m_provider;
-
-        public IEnumerator<T> GetEnumerator()
-        {
-            return m_provider.ExecuteList<T>(Expression).GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }
