@@ -85,8 +85,10 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         }
 
         /// <summary>
-        /// Stops every active worker by rotating with a limit of 0, then drops Accounts. After
-        /// Resume, the loop reloads all accounts and creates workers from scratch.
+        /// Stops every active worker by rotating with a limit of 0, then retires every worker as
+        /// UpdateAccounts retires those of removed addresses: waiting workers are dropped and
+        /// stopping ones do not return to a waiting queue. Then it drops Accounts. After Resume,
+        /// the loop reloads all accounts and creates workers from scratch.
         /// </summary>
         public void Pause()
         {
@@ -97,6 +99,10 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 {
                     this.SwitchWorker(this.InboxActiveList, this.InboxWaitingList, 0);
                     this.SwitchWorker(this.OtherActiveList, this.OtherWaitingList, 0);
+                    System.Collections.Generic.IList<string> pausedAddresses = System.Linq.Enumerable.ToList(this.Accounts.Keys);
+                    this.RemoveWorkers(pausedAddresses, this.InboxWaitingList, false);
+                    this.RemoveWorkers(pausedAddresses, this.OtherWaitingList, false);
+                    this.CancelRestart(pausedAddresses, this.PendingStopList);
                     this.Accounts = null;
                 }
             }
@@ -506,7 +512,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// until active plus started reach maxConcurrencyWorker. Then it goes through every active
         /// worker once. Each one is swapped out for the head of the waiting queue, kept with its
         /// priority raised by one, or stopped if the active queue is over the limit. A limit of 0
-        /// stops every active worker and starts none, which is how Pause drains the queues.
+        /// stops every active worker and starts none, which is how Pause empties the active queues.
         /// </summary>
         internal void SwitchWorker(
             PELDEBEX.Utils.Collection.IQueue<IMailWorker> activeList,

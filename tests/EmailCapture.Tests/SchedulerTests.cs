@@ -171,6 +171,35 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
             Assert.Equal(after, Waiting(scheduler, imap.EmailAddress));
         }
 
+        [Fact]
+        public void PauseAndResumeLeaveOneWorkerPerFolder()
+        {
+            var scheduler = NewScheduler();
+            scheduler.Accounts = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+            var imap = Account("imap@capture.test", MailProtocol.IMAP, "capture1", TestEnvironment.ImapPort);
+            imap.IncomingFolders.Add(new ImapFolder { Path = "INBOX" });
+            imap.OutgoingFolders.Add(new ImapFolder { Path = "Sent" });
+            var pop3 = Account("pop3@capture.test", MailProtocol.POP3, "capture2", TestEnvironment.Pop3Port);
+            var accounts = new List<EmailAccount> { imap, pop3 };
+            scheduler.UpdateAccounts(accounts);
+            // A worker of a third account that runs when the pause comes.
+            var running = new FakeWorker(0);
+            scheduler.Accounts[running.EmailAddress] = DateTime.MinValue;
+            Fill(scheduler.InboxActiveList, running);
+
+            scheduler.Pause();
+            running.RaiseStopped();
+            scheduler.Resume();
+            // The loop's full load after the resume.
+            scheduler.Accounts = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+            scheduler.UpdateAccounts(accounts);
+
+            Assert.True(running.StopCalled);
+            Assert.Empty(Waiting(scheduler, running.EmailAddress));
+            Assert.Equal(2, Waiting(scheduler, imap.EmailAddress).Count);
+            Assert.Single(Waiting(scheduler, pop3.EmailAddress));
+        }
+
         private static Scheduler NewScheduler()
         {
             TestEnvironment.UseDatabase();
