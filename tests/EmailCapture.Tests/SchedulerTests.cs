@@ -144,12 +144,11 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
         {
             var scheduler = NewScheduler();
             scheduler.Accounts = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-            var imap = Account("imap@capture.test", MailProtocol.IMAP, "capture1", TestEnvironment.ImapPort);
-            imap.IncomingFolders.Add(new ImapFolder { Path = "INBOX" });
-            imap.OutgoingFolders.Add(new ImapFolder { Path = "Sent" });
-            var pop3 = Account("pop3@capture.test", MailProtocol.POP3, "capture2", TestEnvironment.Pop3Port);
+            var accounts = ImapAndPop3Accounts();
+            var imap = accounts[0];
+            var pop3 = accounts[1];
 
-            scheduler.UpdateAccounts(new List<EmailAccount> { imap, pop3 });
+            scheduler.UpdateAccounts(accounts);
 
             Assert.Equal(2, Waiting(scheduler, imap.EmailAddress).Count);
             Assert.Single(scheduler.InboxWaitingList, w => w.EmailAddress == pop3.EmailAddress);
@@ -176,11 +175,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
         {
             var scheduler = NewScheduler();
             scheduler.Accounts = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-            var imap = Account("imap@capture.test", MailProtocol.IMAP, "capture1", TestEnvironment.ImapPort);
-            imap.IncomingFolders.Add(new ImapFolder { Path = "INBOX" });
-            imap.OutgoingFolders.Add(new ImapFolder { Path = "Sent" });
-            var pop3 = Account("pop3@capture.test", MailProtocol.POP3, "capture2", TestEnvironment.Pop3Port);
-            var accounts = new List<EmailAccount> { imap, pop3 };
+            var accounts = ImapAndPop3Accounts();
+            var imap = accounts[0];
+            var pop3 = accounts[1];
             scheduler.UpdateAccounts(accounts);
             // A worker of a third account that runs when the pause comes.
             var running = new FakeWorker(0);
@@ -218,6 +215,18 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
                 Password = TestEnvironment.Password,
                 StartDownloadDate = new DateTime(2024, 1, 1),
             };
+        }
+
+        /// <summary>
+        /// An IMAP account with INBOX and Sent, and a POP3 account.
+        /// </summary>
+        private static List<EmailAccount> ImapAndPop3Accounts()
+        {
+            var imap = Account("imap@capture.test", MailProtocol.IMAP, "capture1", TestEnvironment.ImapPort);
+            imap.IncomingFolders.Add(new ImapFolder { Path = "INBOX" });
+            imap.OutgoingFolders.Add(new ImapFolder { Path = "Sent" });
+            var pop3 = Account("pop3@capture.test", MailProtocol.POP3, "capture2", TestEnvironment.Pop3Port);
+            return new List<EmailAccount> { imap, pop3 };
         }
 
         private static List<IMailWorker> Waiting(Scheduler scheduler, string emailAddress)
