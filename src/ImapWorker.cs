@@ -452,6 +452,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 			// List of downloaded mail files
 			var downloadedMailFiles = new List<string>();
 			IList<long> deletedUids = new List<long>();
+			var saveFailed = false;
 
 			try
 			{
@@ -520,7 +521,8 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 									var mailFilrList = SaveMail(mail, lstheaders);
 									// SaveMail returns an empty list when saving fails. Such a
 									// message is not marked Downloaded, so it is fetched again on
-									// a later pass.
+									// a later pass, after ErrorRetryInterval (see the end).
+									saveFailed |= mailFilrList.Count == 0;
 									if (mailFilrList.Count > 0)
                                     {
                                         foreach(string s in mailFilrList)
@@ -608,6 +610,13 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 			if (_stop)
 			{
 				_stateMachine.Fire(Trigger.GoStop);
+				return;
+			}
+
+			// A pass with an unsaved message ends as an error does, not in a rescan at once.
+			if (saveFailed)
+			{
+				_stateMachine.Fire(Trigger.Exception);
 				return;
 			}
 

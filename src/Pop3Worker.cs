@@ -383,6 +383,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         internal void DownloadMails()
         {
             var newMails = new List<string>();
+            // A message that could not be saved is not marked Downloaded. The pass then ends in
+            // Error, so it is fetched again after ErrorRetryInterval and not at once, for ever.
+            var saveFailed = false;
             try
             {
                 var inbox = config.Folders[0];
@@ -437,6 +440,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                             // Writing to folder OR USING INBOX PLUGIN.
                             //**********************
                             var emailattachments = SaveMessage(Message, headers);
+                            saveFailed |= emailattachments.Count == 0;
 
                             // then when we are all done tell everyone about it in one batch
                             if (emailattachments.Count > 0)
@@ -519,7 +523,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 
             // Goes through a new thread instead of firing directly. A direct Fire would run
             // FindUidList inside this OnEntry, and each download/find cycle would add stack depth.
-            InitiateTransition(Trigger.Ok);//will be transitioned to FindUids
+            InitiateTransition(saveFailed ? Trigger.Error : Trigger.Ok);//will be transitioned to FindUids, or HandleResync
         }
 
         

@@ -95,6 +95,30 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
         [Theory]
         [InlineData(MailProtocol.IMAP)]
         [InlineData(MailProtocol.POP3)]
+        public void MailThatCannotBeSavedIsFetchedAgainOnlyAfterTheRetryInterval(MailProtocol protocol)
+        {
+            TestEnvironment.FillMailbox(User, DateTimeOffset.UtcNow);
+            // A file where the temp folder should be: every save fails.
+            var tempFolder = TestEnvironment.NewFolder();
+            Directory.CreateDirectory(Path.GetDirectoryName(tempFolder));
+            File.WriteAllText(tempFolder, "");
+            using (var run = new WorkerRun(protocol, config =>
+            {
+                config.TempFolder = tempFolder;
+                config.ErrorRetryInterval = TimeSpan.FromSeconds(10);
+            }))
+            {
+                Func<int> saveErrors = () => TestEnvironment.Errors.Count(e => e.Contains(run.Config.EmailAddress) && e.IndexOf("sav", StringComparison.OrdinalIgnoreCase) >= 0);
+                Assert.True(TestEnvironment.Until(() => saveErrors() >= 1));
+                Thread.Sleep(5000);
+                Assert.Equal(1, saveErrors());
+                Assert.Empty(run.NewMail);
+            }
+        }
+
+        [Theory]
+        [InlineData(MailProtocol.IMAP)]
+        [InlineData(MailProtocol.POP3)]
         public void StopBringsARunningWorkerToStopped(MailProtocol protocol)
         {
             TestEnvironment.FillMailbox(User, DateTimeOffset.UtcNow);
