@@ -550,12 +550,13 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                         if (activePriority + 1 >= nextPriority)
                         {
                             nextWorker = waitingList.Dequeue();
-                            activeWorker.Stopped += this.OnWorkerStopped;
-                            activeWorker.Stop();
                             // A stopped worker stays in PendingStopList until its Stopped event
                             // fires. OnWorkerStopped then decides whether it returns to the
-                            // waiting queue.
+                            // waiting queue. It is added before Stop, so a worker that stops
+                            // synchronously is still taken out again.
                             this.PendingStopList.Add(activeWorker);
+                            activeWorker.Stopped += this.OnWorkerStopped;
+                            activeWorker.Stop();
                             startedWorkers.Add(nextWorker);
                             nextWorker.Start();
                             continue;
@@ -569,9 +570,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 }
                 else
                 {
+                    this.PendingStopList.Add(activeWorker);
                     activeWorker.Stopped += this.OnWorkerStopped;
                     activeWorker.Stop();
-                    this.PendingStopList.Add(activeWorker);
                 }
             }
 

@@ -122,6 +122,13 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
             Assert.Same(active[0], Assert.Single(scheduler.OtherActiveList));
             Assert.Equal(new IMailWorker[] { active[2], active[1] }, scheduler.PendingStopList);
             Assert.True(active[1].StopCalled && active[2].StopCalled && !active[0].StopCalled);
+
+            // A worker that raises Stopped within Stop is not left behind in PendingStopList.
+            var atOnce = new FakeWorker(0) { StopsAtOnce = true };
+            Fill(scheduler.InboxActiveList, atOnce);
+            scheduler.SwitchWorker(scheduler.InboxActiveList, scheduler.InboxWaitingList, 0);
+            Assert.Equal(new IMailWorker[] { active[2], active[1] }, scheduler.PendingStopList);
+            Assert.Same(atOnce, Assert.Single(scheduler.InboxWaitingList));
         }
 
         [Fact]
@@ -269,6 +276,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
             public bool AddToWatingListAfterStop { get; set; }
             public bool Running { get; private set; }
             public bool StopCalled { get; private set; }
+            public bool StopsAtOnce { get; set; }
             public event EventHandler Stopped;
             public event EventHandler Started { add { } remove { } }
             public event EventHandler<NewMailEventArgs> NewMail { add { } remove { } }
@@ -287,6 +295,10 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
             {
                 Running = false;
                 StopCalled = true;
+                if (StopsAtOnce)
+                {
+                    RaiseStopped();
+                }
             }
 
             public void RaiseStopped()
