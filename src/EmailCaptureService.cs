@@ -68,14 +68,20 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 using (TimedLock.Lock(m_cacheMutex))
                 {
                     m_cacheState[emailCaptureFolderId] = cache;
+                    // The caller gets a copy, which other callers and Sync cannot change while it
+                    // reads it.
+                    return new Dictionary<string, EmailCapture>(cache);
                 }
-                return cache;
             }
             else
             {
                 // Records stamped at exactly the newest cached time are read again. This is
                 // harmless because merging by UIDL overwrites them.
-                var maxTimestamp = cache.Values.Max(e => e.Timestamp);
+                DateTime maxTimestamp;
+                using (TimedLock.Lock(m_cacheMutex))
+                {
+                    maxTimestamp = cache.Values.Max(e => e.Timestamp);
+                }
                 // SQL datetime cannot go below its minimum, so an older value such as
                 // DateTime.MinValue is raised to it before the query.
                 if (maxTimestamp < SqlDateTime.MinValue.Value)
@@ -92,9 +98,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                     {
                         cache[e.UIDL] = e;
                     }
+                    return new Dictionary<string, EmailCapture>(cache);
                 }
             }
-            return cache;
         }
 
         public void ClearCache(Guid emailCaptureFolderId)
@@ -126,13 +132,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 if (emailCapture.Status == DownloadStatus.Deleted)
                 {
                     emailCapture.Timestamp = timestampUtcNow;
-                    IDictionary<string, EmailCapture> cache;
                     // A Deleted status with no stored record writes nothing and only drops the
                     // UIDL from the cached dictionary.
-                    if (m_cacheState.TryGetValue(emailCapture.EmailCaptureFolderId, out cache))
-                    {
-                        cache.Remove(emailCapture.UIDL);
-                    }
+                    RemoveFromCache(emailCapture);
                     return;
                 }
 
@@ -147,12 +149,14 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 if (emailCapture.Status == DownloadStatus.Deleted)
                 {
                     // Every live duplicate is marked removed instead of deleted, so it drops out
-                    // of later queries.
+                    // of later queries. Incremental loads never read removed records, so the UIDL
+                    // leaves the cache here too.
                     foreach (var capture in existedCaptures)
                     {
                         capture.IsRemoved = true;
                         m_emailCaptureDao.Update(capture);
                     }
+                    RemoveFromCache(emailCapture);
                 }
                 else
                 {
@@ -168,6 +172,21 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                         existedCaptures[i].IsRemoved = true;
                         m_emailCaptureDao.Update(existedCaptures[i]);
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Drops the capture's UIDL from its folder's cached dictionary, under the mutex.
+        /// </summary>
+        private void RemoveFromCache(EmailCapture emailCapture)
+        {
+            using (TimedLock.Lock(m_cacheMutex))
+            {
+                IDictionary<string, EmailCapture> cache;
+                if (m_cacheState.TryGetValue(emailCapture.EmailCaptureFolderId, out cache))
+                {
+                    cache.Remove(emailCapture.UIDL);
                 }
             }
         }
