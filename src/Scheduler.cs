@@ -615,9 +615,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// <summary>
         /// Reads the worker limits once, then every loopInterval it loads accounts if needed and
         /// rotates both groups. While downloading is disabled or the scheduler is paused, it checks
-        /// again every second instead. Each pass holds syncRoot for the whole rotation. An abort is
-        /// reset and ends the loop. Any other error is logged and the loop waits one interval
-        /// before trying again.
+        /// again every second instead, letting go of syncRoot while it waits. Each pass holds
+        /// syncRoot for the whole rotation. An abort is reset and ends the loop. Any other error is
+        /// logged and the loop waits one interval before trying again.
         /// </summary>
         private void SchedulerLoop()
         {
@@ -636,7 +636,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                             if (!this.localAppSettingsDao.DownloadEmailFromServer || this.paused)
                             {
                                 Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(Scheduler.Logger, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8200));
-                                System.Threading.Thread.Sleep(System.TimeSpan.FromSeconds(1d));
+                                System.Threading.Monitor.Wait(this.syncRoot, System.TimeSpan.FromSeconds(1d));
                                 continue;
                             }
 

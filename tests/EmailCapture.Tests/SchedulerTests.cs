@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using MimeKit;
 using PELDEBEX.ServerCluster.Module;
 using PELDEBEX.ServerCluster.Object;
@@ -202,6 +204,29 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
             Assert.Empty(Waiting(scheduler, running.EmailAddress));
             Assert.Equal(2, Waiting(scheduler, imap.EmailAddress).Count);
             Assert.Single(Waiting(scheduler, pop3.EmailAddress));
+        }
+
+        [Fact]
+        public void WhileDownloadingIsOffTheLoopLeavesTheLockToOtherCallers()
+        {
+            TestEnvironment.UseDatabase();
+            var settings = new NameValueCollection(Settings) { ["DownloadEmailFromServer"] = "false" };
+            var scheduler = Program.CreateScheduler(settings, TestEnvironment.ConnectionString);
+            scheduler.Start();
+            try
+            {
+                Thread.Sleep(500);
+                var watch = Stopwatch.StartNew();
+                for (var i = 0; i < 5; i++)
+                {
+                    scheduler.Resume();
+                }
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(1), watch.Elapsed.ToString());
+            }
+            finally
+            {
+                scheduler.Stop();
+            }
         }
 
         private static Scheduler NewScheduler()
