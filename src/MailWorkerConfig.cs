@@ -156,9 +156,8 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         public static bool operator !=(object obj1, MailWorkerConfig obj2) => (!(obj1 == obj2));
 
         /// <summary>
-        /// Keep these fields in step with Equals. Folders is hashed by list reference while Equals
-        /// compares list contents, so two equal configs with distinct folder lists can hash
-        /// differently; do not rely on this as a dictionary key across copies.
+        /// Keep these fields in step with Equals. Folders is hashed by its items, which Equals
+        /// compares, so equal configs with distinct folder lists hash alike.
         /// </summary>
         public override int GetHashCode()
         {
@@ -180,7 +179,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 hashCode = (hashCode * 397) ^ DeleteAfter;
                 hashCode = (hashCode * 397) ^ NumberOfDeletesPerBatch;
                 hashCode = (hashCode * 397) ^ (int)IdleMode;
-                hashCode = (hashCode * 397) ^ (Folders != null ? Folders.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ EquatableUtils.GetListHashCode(Folders);
                 hashCode = (hashCode * 397) ^ (MailSaveFolder != null ? MailSaveFolder.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ ErrorRetryInterval.GetHashCode();
                 hashCode = (hashCode * 397) ^ NewMailPushInterval.GetHashCode();

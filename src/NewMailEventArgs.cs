@@ -56,8 +56,8 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         }
 
         /// <summary>
-        /// Hashes the list reference, not its items, so two equal instances built from different
-        /// lists can give different hash codes.
+        /// Hashes the items of the list, which Equals compares, so two equal instances built from
+        /// different lists give the same hash code.
         /// </summary>
         public override int GetHashCode()
         {
@@ -66,7 +66,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 return 0;
             }
 
-            return Paths.GetHashCode();
+            return EquatableUtils.GetListHashCode(Paths);
         }
 
         public static bool operator ==(NewMailEventArgs obj1, NewMailEventArgs obj2)

@@ -8,6 +8,7 @@ using System.Threading;
 using MimeKit;
 using PELDEBEX.ServerCluster.Module;
 using PELDEBEX.ServerCluster.Object;
+using PELDEBEX.Utils.Common;
 using PELDEBEX.Utils.Mail;
 using Xunit;
 
@@ -227,6 +228,16 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
             {
                 scheduler.Stop();
             }
+        }
+
+        [Fact]
+        public void EqualConfigsAndNewMailArgsHashAlike()
+        {
+            // The Scheduler makes each folder's config as a deep copy, with a list of its own.
+            var config = new MailWorkerConfig { EmailAddress = "imap@capture.test" };
+            config.Folders.Add(new MailFolder { Path = "INBOX", Direction = EmailDirection.Incoming });
+            Assert.Single(new HashSet<MailWorkerConfig> { config, config.Clone() });
+            Assert.Single(new HashSet<NewMailEventArgs> { new NewMailEventArgs(new List<string> { "a.eml" }), new NewMailEventArgs(new List<string> { "a.eml" }) });
         }
 
         private static Scheduler NewScheduler()

@@ -20,5 +20,25 @@ namespace PELDEBEX.Utils.Common
             }
             return a.SequenceEqual(b);
         }
+
+        /// <summary>
+        /// A hash of the items in order, so that lists that IsListEqual finds equal hash alike; a
+        /// null list gives 0.
+        /// </summary>
+        public static int GetListHashCode<T>(IList<T> list)
+        {
+            unchecked
+            {
+                var hashCode = 0;
+                if (list != null)
+                {
+                    foreach (var item in list)
+                    {
+                        hashCode = (hashCode * 397) ^ (item != null ? item.GetHashCode() : 0);
+                    }
+                }
+                return hashCode;
+            }
+        }
     }
 }
