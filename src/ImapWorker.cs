@@ -21,8 +21,6 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 	/// </summary>
 	public partial class ImapWorker : IMailWorker
 	{
-		#region Verified
-
 		/// <summary>
 		/// The logger is named after the declaring type, so log lines from every worker instance
 		/// share one category; the Id in each message tells them apart.
@@ -1259,6 +1257,5 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 this.LastActivity = DateTime.UtcNow;
             }
         }
-        #endregion
     }
 }
