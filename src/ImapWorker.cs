@@ -321,7 +321,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             }
 
             // Automatically raise any events that need to be fired to signal Manager
-            WireProviderEvents_Start();
+            RaiseStartedEvent();
 
             if (_stop)
             {
@@ -369,19 +369,19 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 							_stateMachine.State, _config.EmailAddress, folder.Path, uidSet.Count);
 
 						// Compare against list of downloaded items to see if already downloaded
-						var _newUids =
+						var newUids =
 							_uidProvider.GetDownloadUids(_config.EmailAddress, folder.Path, _config.StartDownloadDate,
 								uidSet.Select(x => x.ToString(CultureInfo.InvariantCulture)).ToList(), out headers)
 								.Select(x => Convert.ToInt64(x))
 								.ToList();
 
                         Log.LogDebug("New @ ID:{0} State:{1} Email:{2} Folder:{3} Count:{4}", Id,
-                            _stateMachine.State, _config.EmailAddress, folder.Path, _newUids.Count);
+                            _stateMachine.State, _config.EmailAddress, folder.Path, newUids.Count);
 
-                        if (_newUids.Count > 0)
+                        if (newUids.Count > 0)
 						{
 							// Download message headers in batches
-							foreach (var x in _imapProvider.GetBatchUidSet(_newUids, _config.NumberOfHeadersPerBatch))
+							foreach (var x in _imapProvider.GetBatchUidSet(newUids, _config.NumberOfHeadersPerBatch))
 							{
 								if (_stop)
 								{
@@ -516,21 +516,21 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 								// Iterate result set.
 								foreach (var mail in results)
 								{
-									var mailFilrList = SaveMail(mail, lstheaders);
+									var mailFileList = SaveMail(mail, lstheaders);
 									// SaveMail returns an empty list when saving fails. Such a
 									// message is not marked Downloaded, so it is fetched again on
 									// a later pass, after ErrorRetryInterval (see the end).
-									saveFailed |= mailFilrList.Count == 0;
-									if (mailFilrList.Count > 0)
+									saveFailed |= mailFileList.Count == 0;
+									if (mailFileList.Count > 0)
                                     {
-                                        foreach(string s in mailFilrList)
+                                        foreach(string s in mailFileList)
                                         {
                                             Log.LogDebug("Save Mail.SaveEml(): @ ID: {0} State: {1} Email: {2} Filename: {3}",Id, _stateMachine.State, _config.EmailAddress, s );
                                         }
                                         
-										mailFiles.AddRange(mailFilrList);
+										mailFiles.AddRange(mailFileList);
 
-										var header = new MailHeader(mail) { EmailFiles = mailFilrList };
+										var header = new MailHeader(mail) { EmailFiles = mailFileList };
 										saveheaders.Add(header);
 									}
 								}
@@ -582,7 +582,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 								_imapProvider.CloseFolder();
 
 								// Raise events to signal manager.
-								WireProviderEvents_Delete(f, deletedUids);
+								RaiseDeleteMailEvent(f, deletedUids);
 							}
 						}
 					}
@@ -602,7 +602,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 			{
 				// NewMail is raised once per pass, with the files from all folders, and only after
 				// every folder has been processed without an error.
-				WireProviderEvents_NewMail(downloadedMailFiles);
+				RaiseNewMailEvent(downloadedMailFiles);
 			}
 
 			if (_stop)
@@ -969,21 +969,21 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             // Leave IDLE first when it is active.
             if (!_imapProvider.IsDisposed && _imapProvider.IsIdle)
             {
-                ReturnFromIdle(EnterStoppingReturn_SMTB, true);
+                ReturnFromIdle(EnterStoppingReturn, true);
             }
             else
             {
-                EnterStoppingReturn_SMTB();
+                EnterStoppingReturn();
             }
         }
 
-        private void EnterStoppingReturn_SMTB()
+        private void EnterStoppingReturn()
         {
             DisposeConnection();
             DisposeImap();
             // Only the first folder's header cache is cleared.
             FlushUidCache();
-            WireProviderEvents_Stop();
+            RaiseStoppedEvent();
 
             // Move to Stopped state.
             _stateMachine.Fire(Trigger.GoStopped);
@@ -1183,7 +1183,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 		/// </summary>
 		public bool AddToWatingListAfterStop { get; set; }
 
-        private void WireProviderEvents_Start()
+        private void RaiseStartedEvent()
         {
             // Raised on a new thread so that subscribers cannot block the state machine's
             // transition.
@@ -1204,7 +1204,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             this.Started(this, null);
         }
 
-        private void WireProviderEvents_Stop()
+        private void RaiseStoppedEvent()
         {
             if (Stopped != null)
             {
@@ -1223,12 +1223,12 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             Stopped(this, null);
         }
 
-        private void WireProviderEvents_NewMail(IList<string> FilesName)
+        private void RaiseNewMailEvent(IList<string> fileNames)
         {
             if (NewMail != null)
             {
                 // We have to answer the signalling thread, so we need to run this in another thread
-                System.Threading.Thread instance = new System.Threading.Thread(() => this.NewMail(this, new NewMailEventArgs(FilesName)))
+                System.Threading.Thread instance = new System.Threading.Thread(() => this.NewMail(this, new NewMailEventArgs(fileNames)))
                 {
                     Name = $"ImapWorkerCapture_NewMail_{Id}_{_config.EmailAddress}_{_config.Folders[0].Path}",
                     IsBackground = true
@@ -1240,13 +1240,13 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             }
         }
 
-        private void WireProviderEvents_Delete(IMailFolder folder, IEnumerable<long> FilesName)
+        private void RaiseDeleteMailEvent(IMailFolder folder, IEnumerable<long> deletedUids)
         {
             if (DeleteMail != null)
             {
                 // We have to answer the signalling thread, so we need to run this in another thread
                 System.Threading.Thread instance = new System.Threading.Thread(() => this.DeleteMail(this, new DeleteMailEventArgs(folder,
-                         FilesName.Cast<object>().ToList())))
+                         deletedUids.Cast<object>().ToList())))
                 {
                     Name = $"ImapWorkerCapture_DeleteMail_{Id}_{_config.EmailAddress}_{_config.Folders[0].Path}",
                     IsBackground = true
