@@ -470,10 +470,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 							_config.NumberOfMailsPerBatch, _config.TotalSizeOfMailsPerBatch);
 
 						// Create headers to save to .Eml files.
-						IDictionary<string, string> lstheaders = null;
 						// The extra headers are worked out once per folder and stamped onto every
 						// message saved from that folder.
-						lstheaders = _headerProvider.AddHeaders(_config, f);
+						IDictionary<string, string> lstheaders = _headerProvider.AddHeaders(_config, f);
 
 						foreach (var batch in set)
 						{
@@ -487,15 +486,13 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 							var messageUids = _imapProvider.GetMessageIndexSet(batch);
 
 							IList<IMailMessage> results;
+							using (
+								new MeasureExecutionTime(
+									$"GetUid().DownloadEntireMessages @ ID:{Id} State:{_stateMachine.State} Email:{_config.EmailAddress}" +
+									$" Folder:{f.Path} Count:{batch.Count} MessageUids:{messageUids}"))
 							{
-								using (
-									new MeasureExecutionTime(
-										$"GetUid().DownloadEntireMessages @ ID:{Id} State:{_stateMachine.State} Email:{_config.EmailAddress}" +
-										$" Folder:{f.Path} Count:{batch.Count} MessageUids:{messageUids}"))
-								{
-									// Download found messages based on batch size
-									results = _imapProvider.DownloadEntireMessages(messageUids);
-								}
+								// Download found messages based on batch size
+								results = _imapProvider.DownloadEntireMessages(messageUids);
 							}
 							Log.LogDebug("DownloadedMessages @ ID:{0} State:{1} Email:{2} Folder:{3} Count:{4}", Id,
 								_stateMachine.State, _config.EmailAddress, f.Path, results.Count);
@@ -1104,7 +1101,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         public void Start()
         {
             // Run the start-up on its own thread.
-            System.Threading.Thread instance = new System.Threading.Thread(this.Capture_Start)
+            Thread instance = new Thread(this.Capture_Start)
             {
                 Name = $"ImapWorkerThread_{Id}",
                 IsBackground = true
@@ -1190,7 +1187,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             if (Started != null)
             {
                 // We have to run from thread or we would block the model
-                System.Threading.Thread instance = new System.Threading.Thread(this.Capture_Started)
+                Thread instance = new Thread(this.Capture_Started)
                 {
                     Name = $"ImapWorkerCapture_Start_{Id}_{_config.EmailAddress}_{_config.Folders[0].Path}",
                     IsBackground = true
@@ -1209,7 +1206,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             if (Stopped != null)
             {
                 // We have to run from thread or we would block the model
-                System.Threading.Thread instance = new System.Threading.Thread(this.MailWorker_Stopped)
+                Thread instance = new Thread(this.MailWorker_Stopped)
                 {
                     Name = $"ImapWorker_Stop_{Id}_{_config.EmailAddress}_{_config.Folders[0].Path}",
                     IsBackground = true
@@ -1228,7 +1225,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             if (NewMail != null)
             {
                 // We have to answer the signalling thread, so we need to run this in another thread
-                System.Threading.Thread instance = new System.Threading.Thread(() => this.NewMail(this, new NewMailEventArgs(fileNames)))
+                Thread instance = new Thread(() => this.NewMail(this, new NewMailEventArgs(fileNames)))
                 {
                     Name = $"ImapWorkerCapture_NewMail_{Id}_{_config.EmailAddress}_{_config.Folders[0].Path}",
                     IsBackground = true
@@ -1245,7 +1242,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             if (DeleteMail != null)
             {
                 // We have to answer the signalling thread, so we need to run this in another thread
-                System.Threading.Thread instance = new System.Threading.Thread(() => this.DeleteMail(this, new DeleteMailEventArgs(folder,
+                Thread instance = new Thread(() => this.DeleteMail(this, new DeleteMailEventArgs(folder,
                          deletedUids.Cast<object>().ToList())))
                 {
                     Name = $"ImapWorkerCapture_DeleteMail_{Id}_{_config.EmailAddress}_{_config.Folders[0].Path}",
