@@ -20,7 +20,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         private static readonly ILogger log = AppLogger.CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
 
         #region private members
-        private MailWorkerConfig previous_config;
+        private MailWorkerConfig nextConfig;
         private readonly IHeaderProvider headerProvider;
         private readonly TimeSpan waitTime = TimeSpan.FromSeconds(1.0);
         private readonly IPop3Provider pop3Provider; //connection
@@ -192,9 +192,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         }
         private void Entry()
         {
-            // Config(...) stores the settings in previous_config, and they take effect only when
+            // Config(...) stores the settings in nextConfig, and they take effect only when
             // Entry runs. A restart after Shutdown therefore picks up the latest config.
-            config = previous_config;
+            config = nextConfig;
         }
 
         private void Connect()
@@ -324,20 +324,20 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                             return;
                         }
 
-                        IList<MailHeader> l1;
+                        IList<MailHeader> batchHeaders;
                         using (new MeasureExecutionTime($"#{Id}, State: {stateMachine.State}, Mailbox {config.EmailAddress} : DownloadHeaders"))
                         {
-                            l1 = pop3Provider.DownloadHeaders(set.Item1, set.Item2);
+                            batchHeaders = pop3Provider.DownloadHeaders(set.Item1, set.Item2);
                         }
 
-                        uidProvider.UpdateUids(config.EmailAddress, inbox.Path, l1, DownloadStatus.HeaderDownloaded);
+                        uidProvider.UpdateUids(config.EmailAddress, inbox.Path, batchHeaders, DownloadStatus.HeaderDownloaded);
 
                         // Headers in a batch are assumed to come back in server order, starting at
                         // the batch's first message number. Each one is paired with consecutive
                         // positions from set.Item1. If a batch returns fewer or reordered headers,
                         // the positions shift.
                         var pop3pos = set.Item1;
-                        foreach (var i in l1)
+                        foreach (var i in batchHeaders)
                         {
                             // Dictionary.Add throws on a header that is already a key. The catch
                             // below then turns that into an Error trigger and a resync.
@@ -345,7 +345,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                         }
                     }
 
-                if (log.IsEnabled(LogLevel.Debug)) log.LogDebug("Mailbox {mailbox} : GetUidsToDownload", previous_config.EmailAddress);
+                if (log.IsEnabled(LogLevel.Debug)) log.LogDebug("Mailbox {mailbox} : GetUidsToDownload", nextConfig.EmailAddress);
 
                 var headers = uidProvider.GetDownloadHeaders(config.EmailAddress, inbox.Path, config.StartDownloadDate, existingheaders.Keys);
 
@@ -409,26 +409,26 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                         return;
                     }
 
-                    IList<IMailMessage> l1;
+                    IList<IMailMessage> messages;
                     using (new MeasureExecutionTime($"#{Id}, State: {stateMachine.State}, Mailbox {config.EmailAddress} : DownloadEntireMessages {set.Item2}"))
                     {
-                        l1 = pop3Provider.DownloadEntireMessages(set.Item1, set.Item2);
+                        messages = pop3Provider.DownloadEntireMessages(set.Item1, set.Item2);
                     }
-                    if (log.IsEnabled(LogLevel.Debug)) log.LogDebug("#{Id}, State: {State}, From {mailbox} got {l1} messages", Id, stateMachine.State, config.EmailAddress, l1.Count);
+                    if (log.IsEnabled(LogLevel.Debug)) log.LogDebug("#{Id}, State: {State}, From {mailbox} got {l1} messages", Id, stateMachine.State, config.EmailAddress, messages.Count);
 
                     // A count mismatch is only logged. The messages that did arrive are still
                     // saved and marked.
-                    if (set.Item2 != l1.Count)
+                    if (set.Item2 != messages.Count)
                     {
-                        log.LogWarning("#{Id}, State: {State}, Got wrong number of messages from {mailbox} pop3 said {p} and got {l1}", Id, stateMachine.State, config.EmailAddress, set.Item2, l1.Count);
+                        log.LogWarning("#{Id}, State: {State}, Got wrong number of messages from {mailbox} pop3 said {p} and got {l1}", Id, stateMachine.State, config.EmailAddress, set.Item2, messages.Count);
                     }
-                    using (new MeasureExecutionTime($"#{Id}, State: {stateMachine.State}, Mailbox {config.EmailAddress} : handling into {config.MailSaveFolder} {l1.Count} messages"))
+                    using (new MeasureExecutionTime($"#{Id}, State: {stateMachine.State}, Mailbox {config.EmailAddress} : handling into {config.MailSaveFolder} {messages.Count} messages"))
                     {
                         // Write-out the new E-Mails to the Email Path
                         // Prepare the attachment paths
                         IList<IMailMessage> savedEmailsMessages = new List<IMailMessage>();
                         IList<MailHeader> savedHeaders = new List<MailHeader>();
-                        foreach (IMailMessage Message in l1)
+                        foreach (IMailMessage message in messages)
                         {
                             var downloadPath = Path.GetFullPath(config.MailSaveFolder);
                             if (!Directory.Exists(downloadPath))
@@ -439,15 +439,15 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                             //**********************
                             // Writing to folder OR USING INBOX PLUGIN.
                             //**********************
-                            var emailattachments = SaveMessage(Message, headers);
+                            var emailattachments = SaveMessage(message, headers);
                             saveFailed |= emailattachments.Count == 0;
 
                             // then when we are all done tell everyone about it in one batch
                             if (emailattachments.Count > 0)
                             {
-                                savedEmailsMessages.Add(Message);
+                                savedEmailsMessages.Add(message);
                                 attachmentsChanged.AddRange(emailattachments);
-                                var mailheader = new MailHeader(Message)
+                                var mailheader = new MailHeader(message)
                                 {
                                     EmailFiles = emailattachments
                                 };
@@ -612,7 +612,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             }
         }
 
-        private IList<string> SaveMessage(IMailMessage Message, IEnumerable<KeyValuePair<string, string>> headers)
+        private IList<string> SaveMessage(IMailMessage message, IEnumerable<KeyValuePair<string, string>> headers)
         {
             try
             {
@@ -623,13 +623,13 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 foreach (var h in headers)
                 {
                     // The third argument is passed as true for every extra header.
-                    Message.AddHeader(h.Key, h.Value, true);
+                    message.AddHeader(h.Key, h.Value, true);
                 }
-                return saveProvider.Save(Message, tempdir, savedir);
+                return saveProvider.Save(message, tempdir, savedir);
             }
             catch (Exception ex)
             {
-                log.LogError(ex, "#{Id}, State: {State}, Mailbox {mailbox} : Error saving {subject}", Id, stateMachine.State, config.EmailAddress, Message.Subject);
+                log.LogError(ex, "#{Id}, State: {State}, Mailbox {mailbox} : Error saving {subject}", Id, stateMachine.State, config.EmailAddress, message.Subject);
             }
             return new List<string>();
         }
@@ -774,7 +774,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         #region IMailWorker
         public void Config(MailWorkerConfig config)
         {
-            previous_config = config;
+            nextConfig = config;
             stateMachine.Fire(Trigger.Config);
         }
         public void Start()
@@ -898,12 +898,12 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 #pragma warning disable IDE0051 // Remove unused private members
         private StateMachine<State, Trigger> stateMachine;
 
-        private void InitiateTransition(Trigger state, double sleep_time_in_milliseconds = 0)
+        private void InitiateTransition(Trigger trigger, double sleepTimeInMilliseconds = 0)
         {
             var request = new TransitionRequest
             {
-                Trigger = state,
-                SleepTimeInMilliseconds = sleep_time_in_milliseconds
+                Trigger = trigger,
+                SleepTimeInMilliseconds = sleepTimeInMilliseconds
             };
 
             Thread transition = new Thread(RunTransition)
