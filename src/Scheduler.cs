@@ -1,10 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Microsoft.Extensions.Logging;
+using PELDEBEX.ServerCluster.Module;
+using PELDEBEX.ServerCluster.Server.Config;
+using PELDEBEX.Utils.Collection;
+using PELDEBEX.Utils.Common;
+using PELDEBEX.Utils.Mail;
+
 namespace PELDEBEX.ServerCluster.Email.Capture
 {
-    public class Scheduler : IScheduler, PELDEBEX.Utils.Common.IBufferedEventTarget
+    public class Scheduler : IScheduler, IBufferedEventTarget
     {
-        private static readonly Microsoft.Extensions.Logging.ILogger Logger = PELDEBEX.Utils.Common.AppLogger.CreateLogger(typeof(Scheduler));
-        private readonly PELDEBEX.ServerCluster.Module.IAccountService accountService;
-        private readonly System.TimeSpan loopInterval = System.TimeSpan.FromMinutes(2d);
+        private static readonly ILogger Logger = AppLogger.CreateLogger(typeof(Scheduler));
+        private readonly IAccountService accountService;
+        private readonly TimeSpan loopInterval = TimeSpan.FromMinutes(2d);
         private readonly IEmailCaptureConfig emailCaptureConfig;
         private readonly IIdGenerator idGenerator;
         private readonly object syncRoot = new object();
@@ -13,19 +24,19 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         private int maxInboxWorker = 7;
         private int maxOtherWorker = 3;
         private int maxConcurrencyInboxWorker;
-        private System.Threading.Thread workerThread;
-        private readonly PELDEBEX.ServerCluster.Server.Config.ILocalAppSettingsDao localAppSettingsDao;
-        private readonly System.Collections.Generic.IList<IMailWorker> pendingStopList = new System.Collections.Generic.List<IMailWorker>();
-        private readonly PELDEBEX.Utils.Collection.IQueue<IMailWorker> inboxActiveList = new PELDEBEX.Utils.Collection.PriorityQueue<IMailWorker>(new MailWorkerComparer(false));
-        private readonly PELDEBEX.Utils.Collection.IQueue<IMailWorker> inboxWaitingList = new PELDEBEX.Utils.Collection.PriorityQueue<IMailWorker>(new MailWorkerComparer(true));
-        private readonly PELDEBEX.Utils.Collection.IQueue<IMailWorker> otherActiveList = new PELDEBEX.Utils.Collection.PriorityQueue<IMailWorker>(new MailWorkerComparer(false));
-        private readonly PELDEBEX.Utils.Collection.IQueue<IMailWorker> otherWaitingList = new PELDEBEX.Utils.Collection.PriorityQueue<IMailWorker>(new MailWorkerComparer(true));
+        private Thread workerThread;
+        private readonly ILocalAppSettingsDao localAppSettingsDao;
+        private readonly IList<IMailWorker> pendingStopList = new List<IMailWorker>();
+        private readonly IQueue<IMailWorker> inboxActiveList = new PriorityQueue<IMailWorker>(new MailWorkerComparer(false));
+        private readonly IQueue<IMailWorker> inboxWaitingList = new PriorityQueue<IMailWorker>(new MailWorkerComparer(true));
+        private readonly IQueue<IMailWorker> otherActiveList = new PriorityQueue<IMailWorker>(new MailWorkerComparer(false));
+        private readonly IQueue<IMailWorker> otherWaitingList = new PriorityQueue<IMailWorker>(new MailWorkerComparer(true));
 
         internal Scheduler(
             IMailWorkerFactory mailWorkerFactory,
             IEmailCaptureConfig emailCaptureConfig,
-            PELDEBEX.ServerCluster.Module.IAccountService accountService,
-            PELDEBEX.ServerCluster.Server.Config.ILocalAppSettingsDao localAppSettingsDao,
+            IAccountService accountService,
+            ILocalAppSettingsDao localAppSettingsDao,
             IIdGenerator idGenerator)
         {
             this.mailWorkerFactory = mailWorkerFactory;
@@ -35,19 +46,19 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             this.idGenerator = idGenerator;
         }
 
-        internal System.Collections.Generic.IList<IMailWorker> PendingStopList => this.pendingStopList;
+        internal IList<IMailWorker> PendingStopList => this.pendingStopList;
 
-        internal PELDEBEX.Utils.Collection.IQueue<IMailWorker> InboxActiveList => this.inboxActiveList;
+        internal IQueue<IMailWorker> InboxActiveList => this.inboxActiveList;
 
-        internal PELDEBEX.Utils.Collection.IQueue<IMailWorker> InboxWaitingList => this.inboxWaitingList;
+        internal IQueue<IMailWorker> InboxWaitingList => this.inboxWaitingList;
 
-        internal PELDEBEX.Utils.Collection.IQueue<IMailWorker> OtherActiveList => this.otherActiveList;
+        internal IQueue<IMailWorker> OtherActiveList => this.otherActiveList;
 
-        internal PELDEBEX.Utils.Collection.IQueue<IMailWorker> OtherWaitingList => this.otherWaitingList;
+        internal IQueue<IMailWorker> OtherWaitingList => this.otherWaitingList;
 
-        private System.Collections.Generic.IDictionary<string, System.DateTime> accounts;
+        private IDictionary<string, DateTime> accounts;
 
-        internal System.Collections.Generic.IDictionary<string, System.DateTime> Accounts
+        internal IDictionary<string, DateTime> Accounts
         {
             get
             {
@@ -61,13 +72,13 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 
         public void Start()
         {
-            this.workerThread = new System.Threading.Thread(this.SchedulerLoop)
+            this.workerThread = new Thread(this.SchedulerLoop)
             {
                 Name = l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(7918),
                 IsBackground = true
             };
             this.workerThread.Start();
-            Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(Scheduler.Logger, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(7984));
+            Logger.LogDebug(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(7984));
         }
 
         /// <summary>
@@ -92,14 +103,14 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// </summary>
         public void Pause()
         {
-            using (PELDEBEX.Utils.Common.TimedLock pauseLock = PELDEBEX.Utils.Common.TimedLock.Lock(this.syncRoot))
+            using (TimedLock pauseLock = TimedLock.Lock(this.syncRoot))
             {
                 this.paused = true;
                 if (this.Accounts != null)
                 {
                     this.SwitchWorker(this.InboxActiveList, this.InboxWaitingList, 0);
                     this.SwitchWorker(this.OtherActiveList, this.OtherWaitingList, 0);
-                    System.Collections.Generic.IList<string> pausedAddresses = System.Linq.Enumerable.ToList(this.Accounts.Keys);
+                    IList<string> pausedAddresses = System.Linq.Enumerable.ToList(this.Accounts.Keys);
                     this.RemoveWorkers(pausedAddresses, this.InboxWaitingList, false);
                     this.RemoveWorkers(pausedAddresses, this.OtherWaitingList, false);
                     this.CancelRestart(pausedAddresses, this.PendingStopList);
@@ -110,7 +121,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 
         public void Resume()
         {
-            using (PELDEBEX.Utils.Common.TimedLock resumeLock = PELDEBEX.Utils.Common.TimedLock.Lock(this.syncRoot))
+            using (TimedLock resumeLock = TimedLock.Lock(this.syncRoot))
             {
                 this.paused = false;
             }
@@ -124,7 +135,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// created Accounts.
         /// </summary>
         internal void UpdateAccounts(
-            System.Collections.Generic.IList<PELDEBEX.ServerCluster.Module.EmailAccount> accounts)
+            IList<EmailAccount> accounts)
         {
             if (this.paused)
             {
@@ -133,7 +144,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 
             if (accounts == null)
             {
-                throw new System.ArgumentNullException(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8066));
+                throw new ArgumentNullException(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8066));
             }
 
             // Accounts is null until the scheduler loop first loads the accounts, and Pause resets
@@ -143,25 +154,25 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 return;
             }
 
-            System.Collections.Generic.IList<PELDEBEX.ServerCluster.Module.EmailAccount> changedAccounts;
+            IList<EmailAccount> changedAccounts;
             {
-                changedAccounts = new System.Collections.Generic.List<PELDEBEX.ServerCluster.Module.EmailAccount>();
-                System.Collections.Generic.IList<string> removedAddresses;
+                changedAccounts = new List<EmailAccount>();
+                IList<string> removedAddresses;
                 {
                     removedAddresses = System.Linq.Enumerable.ToList(
                         System.Linq.Enumerable.Where(
                             this.Accounts.Keys,
                             (string address) => System.Linq.Enumerable.All(
                                 accounts,
-                                delegate (PELDEBEX.ServerCluster.Module.EmailAccount account)
+                                delegate (EmailAccount account)
                                 {
-                                    return !PELDEBEX.Utils.Common.StringUtils.EqualsInvariant(
+                                    return !StringUtils.EqualsInvariant(
                                         account.EmailAddress,
                                         address);
                                 })));
-                    foreach (PELDEBEX.ServerCluster.Module.EmailAccount emailAccount in accounts)
+                    foreach (EmailAccount emailAccount in accounts)
                     {
-                        if (this.Accounts.TryGetValue(emailAccount.EmailAddress, out System.DateTime knownTimestamp))
+                        if (this.Accounts.TryGetValue(emailAccount.EmailAddress, out DateTime knownTimestamp))
                         {
                             if (emailAccount.Timestamp > knownTimestamp)
                             {
@@ -253,9 +264,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// division truncates, so priorities 3, 4 and 4 give 11 / 3 = 3.
         /// </summary>
         internal int GetNewWorkerPriority(
-            PELDEBEX.Utils.Collection.IQueue<IMailWorker> activeList,
-            PELDEBEX.Utils.Collection.IQueue<IMailWorker> waitingList,
-            System.Collections.Generic.IList<IMailWorker> pendingStopList)
+            IQueue<IMailWorker> activeList,
+            IQueue<IMailWorker> waitingList,
+            IList<IMailWorker> pendingStopList)
         {
             int TotalWorkerPriority;
             {
@@ -297,8 +308,8 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// again.
         /// </summary>
         private void CancelRestart(
-            System.Collections.Generic.IEnumerable<string> emailAddresses,
-            System.Collections.Generic.IList<IMailWorker> workers)
+            IEnumerable<string> emailAddresses,
+            IList<IMailWorker> workers)
         {
             foreach (string emailAddress in emailAddresses)
             {
@@ -307,7 +318,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                         workers,
                         delegate (IMailWorker worker)
                         {
-                            return PELDEBEX.Utils.Common.StringUtils.EqualsInvariant(worker.EmailAddress, emailAddress)
+                            return StringUtils.EqualsInvariant(worker.EmailAddress, emailAddress)
                                 && worker.AddToWatingListAfterStop;
                         })))
                 {
@@ -325,8 +336,8 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// queued again.
         /// </summary>
         private void RemoveWorkers(
-            System.Collections.Generic.IEnumerable<string> emailAddresses,
-            PELDEBEX.Utils.Collection.IQueue<IMailWorker> queue,
+            IEnumerable<string> emailAddresses,
+            IQueue<IMailWorker> queue,
             bool stopWorkers)
         {
             foreach (string emailAddress in emailAddresses)
@@ -334,7 +345,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 foreach (IMailWorker worker in System.Linq.Enumerable.ToList(
                     System.Linq.Enumerable.Where(
                         queue,
-                        (IMailWorker candidate) => PELDEBEX.Utils.Common.StringUtils.EqualsInvariant(
+                        (IMailWorker candidate) => StringUtils.EqualsInvariant(
                             candidate.EmailAddress,
                             emailAddress))))
                 {
@@ -393,17 +404,17 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// gives no workers.
         /// </summary>
         private MailWorkerConfigList CreateWorkerConfigList(
-            System.Collections.Generic.IEnumerable<PELDEBEX.ServerCluster.Module.EmailAccount> accounts)
+            IEnumerable<EmailAccount> accounts)
         {
             MailWorkerConfigList configList;
             {
                 configList = new MailWorkerConfigList();
-                foreach (PELDEBEX.ServerCluster.Module.EmailAccount account in accounts)
+                foreach (EmailAccount account in accounts)
                 {
                     MailWorkerConfig accountConfig;
                     {
                         accountConfig = this.CreateWorkerConfig(account);
-                        if (accountConfig.Protocol == PELDEBEX.ServerCluster.Module.MailProtocol.IMAP)
+                        if (accountConfig.Protocol == MailProtocol.IMAP)
                         {
                             foreach (IMailFolder folder in accountConfig.Folders)
                             {
@@ -412,9 +423,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                                     // Each folder config is cloned so that changing Folders does
                                     // not affect the shared account config or the configs of other
                                     // folders.
-                                    folderConfig = PELDEBEX.Utils.Common.ObjectCloneExtensions.Clone(accountConfig);
-                                    folderConfig.Folders = new System.Collections.Generic.List<IMailFolder> { folder };
-                                    if (folder.Direction == PELDEBEX.Utils.Common.EmailDirection.Incoming && string.Compare(folder.Path, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(4932), System.StringComparison.OrdinalIgnoreCase) == 0)
+                                    folderConfig = ObjectCloneExtensions.Clone(accountConfig);
+                                    folderConfig.Folders = new List<IMailFolder> { folder };
+                                    if (folder.Direction == EmailDirection.Incoming && string.Compare(folder.Path, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(4932), StringComparison.OrdinalIgnoreCase) == 0)
                                     {
                                         configList.InboxList.Add(folderConfig);
                                     }
@@ -425,7 +436,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                                 }
                             }
                         }
-                        else if (accountConfig.Protocol == PELDEBEX.ServerCluster.Module.MailProtocol.POP3)
+                        else if (accountConfig.Protocol == MailProtocol.POP3)
                         {
                             configList.InboxList.Add(accountConfig);
                         }
@@ -436,7 +447,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             return configList;
         }
 
-        private MailWorkerConfig CreateWorkerConfig(PELDEBEX.ServerCluster.Module.EmailAccount account)
+        private MailWorkerConfig CreateWorkerConfig(EmailAccount account)
         {
             MailWorkerConfig config;
             {
@@ -448,7 +459,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                     EmailAddress = account.EmailAddress,
                     MailSaveFolder = this.emailCaptureConfig.MailFolder,
                     TempFolder = this.emailCaptureConfig.TempFolder,
-                    NewMailPollInterval = System.TimeSpan.FromSeconds(account.CheckIntervalBySeconds > 0 ? account.CheckIntervalBySeconds : 180d),
+                    NewMailPollInterval = TimeSpan.FromSeconds(account.CheckIntervalBySeconds > 0 ? account.CheckIntervalBySeconds : 180d),
                     Password = account.Password,
                     ServerName = account.IncomingServer.Name,
                     ServerPort = account.IncomingServer.Port,
@@ -457,46 +468,46 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                     Username = account.Username,
                     UserId = account.OwnerId
                 };
-                if (account.IncomingServer.SslMode == PELDEBEX.Utils.Mail.SslStartupMode.None)
+                if (account.IncomingServer.SslMode == SslStartupMode.None)
                 {
-                    config.SslMode = PELDEBEX.Utils.Mail.SslStartupMode.None;
+                    config.SslMode = SslStartupMode.None;
                 }
-                else if (account.IncomingServer.SslMode == PELDEBEX.Utils.Mail.SslStartupMode.ExplicitSsl)
+                else if (account.IncomingServer.SslMode == SslStartupMode.ExplicitSsl)
                 {
-                    config.SslMode = PELDEBEX.Utils.Mail.SslStartupMode.ExplicitSsl;
+                    config.SslMode = SslStartupMode.ExplicitSsl;
                 }
-                else if (account.IncomingServer.SslMode == PELDEBEX.Utils.Mail.SslStartupMode.ImplicitSsl)
+                else if (account.IncomingServer.SslMode == SslStartupMode.ImplicitSsl)
                 {
-                    config.SslMode = PELDEBEX.Utils.Mail.SslStartupMode.ImplicitSsl;
+                    config.SslMode = SslStartupMode.ImplicitSsl;
                 }
 
-                if (account.IncomingServer.Protocol == PELDEBEX.ServerCluster.Module.MailProtocol.IMAP)
+                if (account.IncomingServer.Protocol == MailProtocol.IMAP)
                 {
-                    System.Collections.Generic.List<IMailFolder> folders;
+                    List<IMailFolder> folders;
                     {
-                        folders = new System.Collections.Generic.List<IMailFolder>();
-                        foreach (PELDEBEX.ServerCluster.Module.ImapFolder incomingFolder in account.IncomingFolders)
+                        folders = new List<IMailFolder>();
+                        foreach (ImapFolder incomingFolder in account.IncomingFolders)
                         {
-                            folders.Add(new MailFolder { Path = incomingFolder.Path, Direction = PELDEBEX.Utils.Common.EmailDirection.Incoming });
+                            folders.Add(new MailFolder { Path = incomingFolder.Path, Direction = EmailDirection.Incoming });
                         }
 
-                        foreach (PELDEBEX.ServerCluster.Module.ImapFolder outgoingFolder in account.OutgoingFolders)
+                        foreach (ImapFolder outgoingFolder in account.OutgoingFolders)
                         {
-                            folders.Add(new MailFolder { Path = outgoingFolder.Path, Direction = PELDEBEX.Utils.Common.EmailDirection.Outgoing });
+                            folders.Add(new MailFolder { Path = outgoingFolder.Path, Direction = EmailDirection.Outgoing });
                         }
                     }
 
                     config.Folders = folders;
                     config.IdleMode = IdleMode.Push;
                 }
-                else if (account.IncomingServer.Protocol == PELDEBEX.ServerCluster.Module.MailProtocol.POP3)
+                else if (account.IncomingServer.Protocol == MailProtocol.POP3)
                 {
-                    config.Folders = new System.Collections.Generic.List<IMailFolder>
+                    config.Folders = new List<IMailFolder>
                     {
                         new MailFolder
                         {
                             Path = l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8086),
-                            Direction = PELDEBEX.Utils.Common.EmailDirection.Incoming
+                            Direction = EmailDirection.Incoming
                         }
                     };
                     config.NumberOfHeadersPerBatch = 30;
@@ -515,12 +526,12 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// stops every active worker and starts none, which is how Pause empties the active queues.
         /// </summary>
         internal void SwitchWorker(
-            PELDEBEX.Utils.Collection.IQueue<IMailWorker> activeList,
-            PELDEBEX.Utils.Collection.IQueue<IMailWorker> waitingList,
+            IQueue<IMailWorker> activeList,
+            IQueue<IMailWorker> waitingList,
             int maxConcurrencyWorker)
         {
-            System.Collections.Generic.IList<IMailWorker> startedWorkers = new System.Collections.Generic.List<IMailWorker>();
-            System.Collections.Generic.IList<IMailWorker> keptWorkers = new System.Collections.Generic.List<IMailWorker>();
+            IList<IMailWorker> startedWorkers = new List<IMailWorker>();
+            IList<IMailWorker> keptWorkers = new List<IMailWorker>();
             // Started workers are held in a separate list until the end, so the limit must count
             // them along with the active queue.
             while (activeList.Count + startedWorkers.Count < maxConcurrencyWorker && waitingList.Count > 0)
@@ -594,14 +605,14 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// so a worker that is queued again and stopped later is not handled twice. A returning
         /// worker gets one extra point of priority.
         /// </summary>
-        private void OnWorkerStopped(object sender, System.EventArgs args)
+        private void OnWorkerStopped(object sender, EventArgs args)
         {
-            using (PELDEBEX.Utils.Common.TimedLock workerLock = PELDEBEX.Utils.Common.TimedLock.Lock(this.syncRoot))
+            using (TimedLock workerLock = TimedLock.Lock(this.syncRoot))
             {
                 IMailWorker worker = (IMailWorker)sender;
                 this.PendingStopList.Remove(worker);
                 worker.Stopped -= this.OnWorkerStopped;
-                PELDEBEX.Utils.Collection.IQueue<IMailWorker> waitingList = worker.IsInbox
+                IQueue<IMailWorker> waitingList = worker.IsInbox
                     ? this.InboxWaitingList
                     : this.OtherWaitingList;
                 if (worker.AddToWatingListAfterStop)
@@ -629,21 +640,21 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 {
                     try
                     {
-                        using (PELDEBEX.Utils.Common.TimedLock loopLock =
-                            PELDEBEX.Utils.Common.TimedLock.Lock(this.syncRoot))
+                        using (TimedLock loopLock =
+                            TimedLock.Lock(this.syncRoot))
                         {
-                            Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(Scheduler.Logger, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8096), this.localAppSettingsDao.DownloadEmailFromServer);
+                            Logger.LogDebug(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8096), this.localAppSettingsDao.DownloadEmailFromServer);
                             if (!this.localAppSettingsDao.DownloadEmailFromServer || this.paused)
                             {
-                                Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(Scheduler.Logger, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8200));
-                                System.Threading.Monitor.Wait(this.syncRoot, System.TimeSpan.FromSeconds(1d));
+                                Logger.LogDebug(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8200));
+                                Monitor.Wait(this.syncRoot, TimeSpan.FromSeconds(1d));
                                 continue;
                             }
 
                             if (this.Accounts == null)
                             {
-                                this.Accounts = new System.Collections.Generic.Dictionary<string, System.DateTime>(System.StringComparer.OrdinalIgnoreCase);
-                                System.Collections.Generic.IList<PELDEBEX.ServerCluster.Module.EmailAccount> accounts =
+                                this.Accounts = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+                                IList<EmailAccount> accounts =
                                     this.accountService.LoadAllImapAndPopAccounts();
                                 this.UpdateAccounts(accounts);
                             }
@@ -656,24 +667,24 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                                 - this.maxConcurrencyInboxWorker);
                         }
 
-                        System.Threading.Thread.Sleep(this.loopInterval);
+                        Thread.Sleep(this.loopInterval);
                     }
-                    catch (System.Threading.ThreadAbortException abortException)
+                    catch (ThreadAbortException abortException)
                     {
-                        System.Threading.Thread.ResetAbort();
-                        Microsoft.Extensions.Logging.LoggerExtensions.LogError(Scheduler.Logger, abortException, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8242));
+                        Thread.ResetAbort();
+                        Logger.LogError(abortException, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8242));
                         break;
                     }
-                    catch (System.Exception exception)
+                    catch (Exception exception)
                     {
-                        Microsoft.Extensions.Logging.LoggerExtensions.LogError(Scheduler.Logger, exception, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8338));
-                        System.Threading.Thread.Sleep(this.loopInterval);
+                        Logger.LogError(exception, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8338));
+                        Thread.Sleep(this.loopInterval);
                     }
                 }
             }
-            catch (System.Exception fatalException)
+            catch (Exception fatalException)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogError(Scheduler.Logger, fatalException, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8338));
+                Logger.LogError(fatalException, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8338));
             }
         }
 
@@ -683,9 +694,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// </summary>
         public void Run()
         {
-            System.Collections.Generic.IList<PELDEBEX.ServerCluster.Module.EmailAccount> accounts =
+            IList<EmailAccount> accounts =
                 this.accountService.LoadAllImapAndPopAccounts();
-            using (PELDEBEX.Utils.Common.TimedLock accountsLock = PELDEBEX.Utils.Common.TimedLock.Lock(this.syncRoot))
+            using (TimedLock accountsLock = TimedLock.Lock(this.syncRoot))
             {
                 this.UpdateAccounts(accounts);
             }
