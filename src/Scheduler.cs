@@ -56,19 +56,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 
         internal IQueue<IMailWorker> OtherWaitingList => this.otherWaitingList;
 
-        private IDictionary<string, DateTime> accounts;
-
-        internal IDictionary<string, DateTime> Accounts
-        {
-            get
-            {
-                return this.accounts;
-            }
-            set
-            {
-                this.accounts = value;
-            }
-        }
+        internal IDictionary<string, DateTime> Accounts { get; set; }
 
         public void Start()
         {
@@ -103,14 +91,14 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// </summary>
         public void Pause()
         {
-            using (TimedLock pauseLock = TimedLock.Lock(this.syncRoot))
+            using (TimedLock.Lock(this.syncRoot))
             {
                 this.paused = true;
                 if (this.Accounts != null)
                 {
                     this.SwitchWorker(this.InboxActiveList, this.InboxWaitingList, 0);
                     this.SwitchWorker(this.OtherActiveList, this.OtherWaitingList, 0);
-                    IList<string> pausedAddresses = System.Linq.Enumerable.ToList(this.Accounts.Keys);
+                    IList<string> pausedAddresses = this.Accounts.Keys.ToList();
                     this.RemoveWorkers(pausedAddresses, this.InboxWaitingList, false);
                     this.RemoveWorkers(pausedAddresses, this.OtherWaitingList, false);
                     this.CancelRestart(pausedAddresses, this.PendingStopList);
@@ -121,7 +109,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 
         public void Resume()
         {
-            using (TimedLock resumeLock = TimedLock.Lock(this.syncRoot))
+            using (TimedLock.Lock(this.syncRoot))
             {
                 this.paused = false;
             }
@@ -154,107 +142,69 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 return;
             }
 
-            IList<EmailAccount> changedAccounts;
+            IList<EmailAccount> changedAccounts = new List<EmailAccount>();
+            IList<string> removedAddresses = this.Accounts.Keys
+                .Where(address => accounts.All(account => !StringUtils.EqualsInvariant(account.EmailAddress, address)))
+                .ToList();
+            foreach (EmailAccount emailAccount in accounts)
             {
-                changedAccounts = new List<EmailAccount>();
-                IList<string> removedAddresses;
+                if (this.Accounts.TryGetValue(emailAccount.EmailAddress, out DateTime knownTimestamp))
                 {
-                    removedAddresses = System.Linq.Enumerable.ToList(
-                        System.Linq.Enumerable.Where(
-                            this.Accounts.Keys,
-                            (string address) => System.Linq.Enumerable.All(
-                                accounts,
-                                delegate (EmailAccount account)
-                                {
-                                    return !StringUtils.EqualsInvariant(
-                                        account.EmailAddress,
-                                        address);
-                                })));
-                    foreach (EmailAccount emailAccount in accounts)
+                    if (emailAccount.Timestamp > knownTimestamp)
                     {
-                        if (this.Accounts.TryGetValue(emailAccount.EmailAddress, out DateTime knownTimestamp))
-                        {
-                            if (emailAccount.Timestamp > knownTimestamp)
-                            {
-                                changedAccounts.Add(emailAccount);
-                                removedAddresses.Add(emailAccount.EmailAddress);
-                            }
-                        }
-                        else
-                        {
-                            changedAccounts.Add(emailAccount);
-                        }
+                        changedAccounts.Add(emailAccount);
+                        removedAddresses.Add(emailAccount.EmailAddress);
                     }
                 }
-                this.RemoveWorkers(removedAddresses, this.InboxActiveList, true);
-                // Workers in the inbox waiting queue are not running, so they are only dropped.
-                // The other waiting queue is passed true and is stopped as well.
-                this.RemoveWorkers(removedAddresses, this.InboxWaitingList, false);
-                this.RemoveWorkers(removedAddresses, this.OtherActiveList, true);
-                this.RemoveWorkers(removedAddresses, this.OtherWaitingList, true);
-                // Workers of removed addresses that are still stopping must not return to a
-                // waiting queue after their Stopped event. Their timestamps are also dropped here,
-                // before new entries are added below.
-                this.CancelRestart(removedAddresses, this.PendingStopList);
+                else
+                {
+                    changedAccounts.Add(emailAccount);
+                }
             }
 
-            MailWorkerConfigList configList;
-            {
-                configList = this.CreateWorkerConfigList(changedAccounts);
-                foreach (MailWorkerConfig inboxConfig in configList.InboxList)
-                {
-                    this.Accounts[inboxConfig.EmailAddress] = inboxConfig.Timestamp;
-                    IMailWorker inboxWorker;
-                    {
-                        inboxWorker = this.mailWorkerFactory.Create(this.idGenerator.GetId(), inboxConfig);
-                        inboxWorker.Priority = this.GetNewWorkerPriority(
-                            this.InboxActiveList,
-                            this.InboxWaitingList,
-                            this.PendingStopList);
-                        this.InboxWaitingList.Enqueue(inboxWorker);
-                    }
-                }
+            this.RemoveWorkers(removedAddresses, this.InboxActiveList, true);
+            // Workers in the inbox waiting queue are not running, so they are only dropped.
+            // The other waiting queue is passed true and is stopped as well.
+            this.RemoveWorkers(removedAddresses, this.InboxWaitingList, false);
+            this.RemoveWorkers(removedAddresses, this.OtherActiveList, true);
+            this.RemoveWorkers(removedAddresses, this.OtherWaitingList, true);
+            // Workers of removed addresses that are still stopping must not return to a
+            // waiting queue after their Stopped event. Their timestamps are also dropped here,
+            // before new entries are added below.
+            this.CancelRestart(removedAddresses, this.PendingStopList);
 
-                foreach (MailWorkerConfig otherConfig in configList.OtherList)
-                {
-                    this.Accounts[otherConfig.EmailAddress] = otherConfig.Timestamp;
-                    IMailWorker otherWorker;
-                    {
-                        otherWorker = this.mailWorkerFactory.Create(this.idGenerator.GetId(), otherConfig);
-                        otherWorker.Priority = this.GetNewWorkerPriority(
-                            this.OtherActiveList,
-                            this.OtherWaitingList,
-                            this.PendingStopList);
-                        this.OtherWaitingList.Enqueue(otherWorker);
-                    }
-                }
+            MailWorkerConfigList configList = this.CreateWorkerConfigList(changedAccounts);
+            foreach (MailWorkerConfig inboxConfig in configList.InboxList)
+            {
+                this.Accounts[inboxConfig.EmailAddress] = inboxConfig.Timestamp;
+                IMailWorker inboxWorker = this.mailWorkerFactory.Create(this.idGenerator.GetId(), inboxConfig);
+                inboxWorker.Priority = this.GetNewWorkerPriority(
+                    this.InboxActiveList,
+                    this.InboxWaitingList,
+                    this.PendingStopList);
+                this.InboxWaitingList.Enqueue(inboxWorker);
+            }
+
+            foreach (MailWorkerConfig otherConfig in configList.OtherList)
+            {
+                this.Accounts[otherConfig.EmailAddress] = otherConfig.Timestamp;
+                IMailWorker otherWorker = this.mailWorkerFactory.Create(this.idGenerator.GetId(), otherConfig);
+                otherWorker.Priority = this.GetNewWorkerPriority(
+                    this.OtherActiveList,
+                    this.OtherWaitingList,
+                    this.PendingStopList);
+                this.OtherWaitingList.Enqueue(otherWorker);
             }
 
             // This counts every worker that will be in the rotation, including pending stops that
             // will come back. The concurrency split depends on these totals.
-            int InboxWatingWorkers;
-            {
-                InboxWatingWorkers = this.InboxActiveList.Count + this.InboxWaitingList.Count
-                    + System.Linq.Enumerable.Count(
-                        this.PendingStopList,
-                        delegate (IMailWorker pending)
-                        {
-                            return pending.IsInbox && pending.AddToWatingListAfterStop;
-                        });
-            }
+            int inboxWorkerCount = this.InboxActiveList.Count + this.InboxWaitingList.Count
+                + this.PendingStopList.Count(pending => pending.IsInbox && pending.AddToWatingListAfterStop);
 
-            int OtherWatingWorkers;
-            {
-                OtherWatingWorkers = this.OtherActiveList.Count + this.OtherWaitingList.Count
-                    + System.Linq.Enumerable.Count(
-                        this.PendingStopList,
-                        delegate (IMailWorker pending)
-                        {
-                            return !pending.IsInbox && pending.AddToWatingListAfterStop;
-                        });
-            }
+            int otherWorkerCount = this.OtherActiveList.Count + this.OtherWaitingList.Count
+                + this.PendingStopList.Count(pending => !pending.IsInbox && pending.AddToWatingListAfterStop);
 
-            this.maxConcurrencyInboxWorker = this.GetMaxConcurrencyInboxWorker(InboxWatingWorkers, OtherWatingWorkers);
+            this.maxConcurrencyInboxWorker = this.GetMaxConcurrencyInboxWorker(inboxWorkerCount, otherWorkerCount);
         }
 
         /// <summary>
@@ -268,38 +218,22 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             IQueue<IMailWorker> waitingList,
             IList<IMailWorker> pendingStopList)
         {
-            int TotalWorkerPriority;
-            {
-                TotalWorkerPriority = (activeList != null
-                    ? System.Linq.Enumerable.Sum(activeList, (IMailWorker worker) => worker.Priority)
-                    : 0) + (waitingList != null
-                    ? System.Linq.Enumerable.Sum(waitingList, (IMailWorker worker) => worker.Priority)
-                    : 0) + (pendingStopList != null
-                    ? System.Linq.Enumerable.Sum(
-                        System.Linq.Enumerable.Where(
-                            pendingStopList,
-                            (IMailWorker worker) => worker.AddToWatingListAfterStop),
-                        (IMailWorker worker) => worker.Priority)
+            int totalWorkerPriority = (activeList != null ? activeList.Sum(worker => worker.Priority) : 0)
+                + (waitingList != null ? waitingList.Sum(worker => worker.Priority) : 0)
+                + (pendingStopList != null
+                    ? pendingStopList.Where(worker => worker.AddToWatingListAfterStop).Sum(worker => worker.Priority)
                     : 0);
-            }
 
-            int WatingWorkersCount;
-            {
-                WatingWorkersCount = (activeList != null ? activeList.Count : 0)
-                    + (waitingList != null ? waitingList.Count : 0)
-                    + (pendingStopList != null
-                    ? System.Linq.Enumerable.Count(
-                        pendingStopList,
-                        (IMailWorker worker) => worker.AddToWatingListAfterStop)
-                    : 0);
-            }
+            int workerCount = (activeList != null ? activeList.Count : 0)
+                + (waitingList != null ? waitingList.Count : 0)
+                + (pendingStopList != null ? pendingStopList.Count(worker => worker.AddToWatingListAfterStop) : 0);
 
-            if (WatingWorkersCount == 0)
+            if (workerCount == 0)
             {
                 return 0;
             }
 
-            return TotalWorkerPriority / WatingWorkersCount;
+            return totalWorkerPriority / workerCount;
         }
 
         /// <summary>
@@ -313,14 +247,10 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         {
             foreach (string emailAddress in emailAddresses)
             {
-                foreach (IMailWorker pendingWorker in System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.Where(
-                        workers,
-                        delegate (IMailWorker worker)
-                        {
-                            return StringUtils.EqualsInvariant(worker.EmailAddress, emailAddress)
-                                && worker.AddToWatingListAfterStop;
-                        })))
+                foreach (IMailWorker pendingWorker in workers
+                    .Where(worker => StringUtils.EqualsInvariant(worker.EmailAddress, emailAddress)
+                        && worker.AddToWatingListAfterStop)
+                    .ToList())
                 {
                     pendingWorker.AddToWatingListAfterStop = false;
                 }
@@ -342,12 +272,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         {
             foreach (string emailAddress in emailAddresses)
             {
-                foreach (IMailWorker worker in System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.Where(
-                        queue,
-                        (IMailWorker candidate) => StringUtils.EqualsInvariant(
-                            candidate.EmailAddress,
-                            emailAddress))))
+                foreach (IMailWorker worker in queue
+                    .Where(candidate => StringUtils.EqualsInvariant(candidate.EmailAddress, emailAddress))
+                    .ToList())
                 {
                     queue.Remove(worker);
                     if (stopWorkers)
@@ -406,41 +333,31 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         private MailWorkerConfigList CreateWorkerConfigList(
             IEnumerable<EmailAccount> accounts)
         {
-            MailWorkerConfigList configList;
+            MailWorkerConfigList configList = new MailWorkerConfigList();
+            foreach (EmailAccount account in accounts)
             {
-                configList = new MailWorkerConfigList();
-                foreach (EmailAccount account in accounts)
+                MailWorkerConfig accountConfig = this.CreateWorkerConfig(account);
+                if (accountConfig.Protocol == MailProtocol.IMAP)
                 {
-                    MailWorkerConfig accountConfig;
+                    foreach (IMailFolder folder in accountConfig.Folders)
                     {
-                        accountConfig = this.CreateWorkerConfig(account);
-                        if (accountConfig.Protocol == MailProtocol.IMAP)
+                        // Each folder config is cloned so that changing Folders does not affect
+                        // the shared account config or the configs of other folders.
+                        MailWorkerConfig folderConfig = accountConfig.Clone();
+                        folderConfig.Folders = new List<IMailFolder> { folder };
+                        if (folder.Direction == EmailDirection.Incoming && string.Compare(folder.Path, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(4932), StringComparison.OrdinalIgnoreCase) == 0)
                         {
-                            foreach (IMailFolder folder in accountConfig.Folders)
-                            {
-                                MailWorkerConfig folderConfig;
-                                {
-                                    // Each folder config is cloned so that changing Folders does
-                                    // not affect the shared account config or the configs of other
-                                    // folders.
-                                    folderConfig = ObjectCloneExtensions.Clone(accountConfig);
-                                    folderConfig.Folders = new List<IMailFolder> { folder };
-                                    if (folder.Direction == EmailDirection.Incoming && string.Compare(folder.Path, l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(4932), StringComparison.OrdinalIgnoreCase) == 0)
-                                    {
-                                        configList.InboxList.Add(folderConfig);
-                                    }
-                                    else
-                                    {
-                                        configList.OtherList.Add(folderConfig);
-                                    }
-                                }
-                            }
+                            configList.InboxList.Add(folderConfig);
                         }
-                        else if (accountConfig.Protocol == MailProtocol.POP3)
+                        else
                         {
-                            configList.InboxList.Add(accountConfig);
+                            configList.OtherList.Add(folderConfig);
                         }
                     }
+                }
+                else if (accountConfig.Protocol == MailProtocol.POP3)
+                {
+                    configList.InboxList.Add(accountConfig);
                 }
             }
 
@@ -449,70 +366,64 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 
         private MailWorkerConfig CreateWorkerConfig(EmailAccount account)
         {
-            MailWorkerConfig config;
+            MailWorkerConfig config = new MailWorkerConfig
             {
-                config = new MailWorkerConfig
+                Protocol = account.IncomingServer.Protocol,
+                Delete = account.DeleteEmail,
+                DeleteAfter = account.DeleteAfter,
+                EmailAddress = account.EmailAddress,
+                MailSaveFolder = this.emailCaptureConfig.MailFolder,
+                TempFolder = this.emailCaptureConfig.TempFolder,
+                NewMailPollInterval = TimeSpan.FromSeconds(account.CheckIntervalBySeconds > 0 ? account.CheckIntervalBySeconds : 180d),
+                Password = account.Password,
+                ServerName = account.IncomingServer.Name,
+                ServerPort = account.IncomingServer.Port,
+                Timestamp = account.Timestamp,
+                StartDownloadDate = account.StartDownloadDate,
+                Username = account.Username,
+                UserId = account.OwnerId
+            };
+            if (account.IncomingServer.SslMode == SslStartupMode.None)
+            {
+                config.SslMode = SslStartupMode.None;
+            }
+            else if (account.IncomingServer.SslMode == SslStartupMode.ExplicitSsl)
+            {
+                config.SslMode = SslStartupMode.ExplicitSsl;
+            }
+            else if (account.IncomingServer.SslMode == SslStartupMode.ImplicitSsl)
+            {
+                config.SslMode = SslStartupMode.ImplicitSsl;
+            }
+
+            if (account.IncomingServer.Protocol == MailProtocol.IMAP)
+            {
+                List<IMailFolder> folders = new List<IMailFolder>();
+                foreach (ImapFolder incomingFolder in account.IncomingFolders)
                 {
-                    Protocol = account.IncomingServer.Protocol,
-                    Delete = account.DeleteEmail,
-                    DeleteAfter = account.DeleteAfter,
-                    EmailAddress = account.EmailAddress,
-                    MailSaveFolder = this.emailCaptureConfig.MailFolder,
-                    TempFolder = this.emailCaptureConfig.TempFolder,
-                    NewMailPollInterval = TimeSpan.FromSeconds(account.CheckIntervalBySeconds > 0 ? account.CheckIntervalBySeconds : 180d),
-                    Password = account.Password,
-                    ServerName = account.IncomingServer.Name,
-                    ServerPort = account.IncomingServer.Port,
-                    Timestamp = account.Timestamp,
-                    StartDownloadDate = account.StartDownloadDate,
-                    Username = account.Username,
-                    UserId = account.OwnerId
-                };
-                if (account.IncomingServer.SslMode == SslStartupMode.None)
-                {
-                    config.SslMode = SslStartupMode.None;
-                }
-                else if (account.IncomingServer.SslMode == SslStartupMode.ExplicitSsl)
-                {
-                    config.SslMode = SslStartupMode.ExplicitSsl;
-                }
-                else if (account.IncomingServer.SslMode == SslStartupMode.ImplicitSsl)
-                {
-                    config.SslMode = SslStartupMode.ImplicitSsl;
+                    folders.Add(new MailFolder { Path = incomingFolder.Path, Direction = EmailDirection.Incoming });
                 }
 
-                if (account.IncomingServer.Protocol == MailProtocol.IMAP)
+                foreach (ImapFolder outgoingFolder in account.OutgoingFolders)
                 {
-                    List<IMailFolder> folders;
+                    folders.Add(new MailFolder { Path = outgoingFolder.Path, Direction = EmailDirection.Outgoing });
+                }
+
+                config.Folders = folders;
+                config.IdleMode = IdleMode.Push;
+            }
+            else if (account.IncomingServer.Protocol == MailProtocol.POP3)
+            {
+                config.Folders = new List<IMailFolder>
+                {
+                    new MailFolder
                     {
-                        folders = new List<IMailFolder>();
-                        foreach (ImapFolder incomingFolder in account.IncomingFolders)
-                        {
-                            folders.Add(new MailFolder { Path = incomingFolder.Path, Direction = EmailDirection.Incoming });
-                        }
-
-                        foreach (ImapFolder outgoingFolder in account.OutgoingFolders)
-                        {
-                            folders.Add(new MailFolder { Path = outgoingFolder.Path, Direction = EmailDirection.Outgoing });
-                        }
+                        Path = l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8086),
+                        Direction = EmailDirection.Incoming
                     }
-
-                    config.Folders = folders;
-                    config.IdleMode = IdleMode.Push;
-                }
-                else if (account.IncomingServer.Protocol == MailProtocol.POP3)
-                {
-                    config.Folders = new List<IMailFolder>
-                    {
-                        new MailFolder
-                        {
-                            Path = l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8086),
-                            Direction = EmailDirection.Incoming
-                        }
-                    };
-                    config.NumberOfHeadersPerBatch = 30;
-                    config.IdleMode = IdleMode.Poll;
-                }
+                };
+                config.NumberOfHeadersPerBatch = 30;
+                config.IdleMode = IdleMode.Poll;
             }
 
             return config;
@@ -607,7 +518,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         /// </summary>
         private void OnWorkerStopped(object sender, EventArgs args)
         {
-            using (TimedLock workerLock = TimedLock.Lock(this.syncRoot))
+            using (TimedLock.Lock(this.syncRoot))
             {
                 IMailWorker worker = (IMailWorker)sender;
                 this.PendingStopList.Remove(worker);
@@ -640,8 +551,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 {
                     try
                     {
-                        using (TimedLock loopLock =
-                            TimedLock.Lock(this.syncRoot))
+                        using (TimedLock.Lock(this.syncRoot))
                         {
                             Logger.LogDebug(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(8096), this.localAppSettingsDao.DownloadEmailFromServer);
                             if (!this.localAppSettingsDao.DownloadEmailFromServer || this.paused)
@@ -696,7 +606,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         {
             IList<EmailAccount> accounts =
                 this.accountService.LoadAllImapAndPopAccounts();
-            using (TimedLock accountsLock = TimedLock.Lock(this.syncRoot))
+            using (TimedLock.Lock(this.syncRoot))
             {
                 this.UpdateAccounts(accounts);
             }
