@@ -24,7 +24,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         private int maxInboxWorker = 7;
         private int maxOtherWorker = 3;
         private int maxConcurrencyInboxWorker;
-        private Thread workerThread;
+        private Thread loopThread;
         private readonly ILocalAppSettingsDao localAppSettingsDao;
         private readonly IList<IMailWorker> pendingStopList = new List<IMailWorker>();
         private readonly IQueue<IMailWorker> inboxActiveList = new PriorityQueue<IMailWorker>(new MailWorkerComparer(false));
@@ -60,12 +60,12 @@ namespace PELDEBEX.ServerCluster.Email.Capture
 
         public void Start()
         {
-            this.workerThread = new Thread(this.SchedulerLoop)
+            this.loopThread = new Thread(this.SchedulerLoop)
             {
                 Name = l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(7918),
                 IsBackground = true
             };
-            this.workerThread.Start();
+            this.loopThread.Start();
             Logger.LogDebug(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(7984));
         }
 
@@ -76,10 +76,10 @@ namespace PELDEBEX.ServerCluster.Email.Capture
         public void Stop()
         {
             this.Pause();
-            if (this.workerThread != null && this.workerThread.IsAlive)
+            if (this.loopThread != null && this.loopThread.IsAlive)
             {
-                this.workerThread.Abort();
-                this.workerThread.Join();
+                this.loopThread.Abort();
+                this.loopThread.Join();
             }
         }
 
